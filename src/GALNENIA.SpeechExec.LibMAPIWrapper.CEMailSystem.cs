@@ -67,7 +67,7 @@ internal unsafe partial struct CEMailSystem
         Marshal.FreeHGlobal((IntPtr)pVector->m_pStrings);
         strings ??= Array.Empty<string>();
         pVector->m_nCount = strings.Length;
-        pVector->m_pStrings = (IntPtr*)Marshal.AllocHGlobal(strings.Length * sizeof(IntPtr));
+        pVector->m_pStrings = strings.Length == 0 ? null : (IntPtr*)Marshal.AllocHGlobal(strings.Length * sizeof(IntPtr));
         for (int i = 0; i < strings.Length; i++)
             pVector->m_pStrings[i] = Marshal.StringToHGlobalAnsi(strings[i]);
     }

@@ -55,8 +55,7 @@ namespace ManagedMAPIWrapper
         private unsafe CEMailSystem *m_pEmailSystem  = null;
 
         /// <summary>
-        /// Allocates the native CEMailSystem. This class never frees it, so each instance keeps its
-        /// native object for the life of the process.
+        /// Allocates the native CEMailSystem, which the finalizer frees.
         /// </summary>
         public unsafe CManagedMAPIWrapper()
         {
@@ -65,6 +64,12 @@ namespace ManagedMAPIWrapper
             CEMailSystem* pEmailSystem  = CEMailSystem.New();
             // Assign it to not managed variable first, so that if Managed variable assignment fails, the memory is not leaked!
             m_pEmailSystem = pEmailSystem;
+        }
+
+        unsafe ~CManagedMAPIWrapper()
+        {
+            m_pEmailSystem->ResetSendProperties();
+            System.Runtime.InteropServices.NativeMemory.Free(m_pEmailSystem);
         }
 
         //
