@@ -59,11 +59,7 @@ namespace ManagedMAPIWrapper
         /// </summary>
         public unsafe CManagedMAPIWrapper()
         {
-            // The pointer goes to a local first so the field assignment is the last step of
-            // construction.
-            CEMailSystem* pEmailSystem  = CEMailSystem.New();
-            // Assign it to not managed variable first, so that if Managed variable assignment fails, the memory is not leaked!
-            m_pEmailSystem = pEmailSystem;
+            m_pEmailSystem = CEMailSystem.New();
         }
 
         unsafe ~CManagedMAPIWrapper()
